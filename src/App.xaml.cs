@@ -238,11 +238,14 @@ namespace FirebaseMessagingHelper {
 			string sError = null;
 
 			Log.d(TAG, $"Sending message...");
-			FirebaseCloudMessagingHelper.SendStartWifiSyncMessage(sToken,
+			if (FirebaseCloudMessagingHelper.SendStartWifiSyncMessage(sToken,
 				sIPAddress,
 				sNotificationText,
-				out sError);
-			Log.d(TAG, $"Done sending message");
+				out sError)) {
+				Log.d(TAG, $"Done sending message");
+			} else {
+				Log.e(TAG, $"SendMessage() failed {sError}");
+			}
 		}
 	}
 }

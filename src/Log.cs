@@ -223,6 +223,11 @@ namespace FirebaseMessagingHelper
 
         private static void WriteLogHeader()
         {
+            if (WritingHeader)
+            {
+                return;
+            }
+            WritingHeader = true;
             try
             {
                 StringBuilder sb = new StringBuilder();
@@ -244,8 +249,12 @@ namespace FirebaseMessagingHelper
             catch (Exception ex)
             {
                 // Failures are logged as ordinary entries through d, which re-enters m_lock on the
-                // same thread.
+                // same thread; WritingHeader keeps that entry from starting another header.
                 d(TAG, "WriteLogHeader()", ex);
+            }
+            finally
+            {
+                WritingHeader = false;
             }
         }
 
@@ -514,6 +523,7 @@ namespace FirebaseMessagingHelper
         private static string _LogPath = null;
         private static string _PersistentLogPath = null;
         private static int LogLockFailureCount = 0;
+        private static bool WritingHeader = false;
 
     }
 }

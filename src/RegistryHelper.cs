@@ -145,9 +145,14 @@ namespace FirebaseMessagingHelper
             return result;
         }
 
-        // also converts UInt32's into Int32's because the registry can't store Int64's or UInt32's
+        // stores Int64's that fit in 32 bits as dwords and larger ones as qwords; a null value deletes it
         private static void SetValue(RegistryKey root, string sKeyName, string sValueName, object oValue)
         {
+            if (oValue == null)
+            {
+                RegistryHelper.DeleteKeyValue(root, sKeyName, sValueName);
+                return;
+            }
 
             // this won't create values for an entire subKey tree
             RegistryKey rk = root.OpenSubKey(sKeyName, true);
@@ -157,16 +162,26 @@ namespace FirebaseMessagingHelper
             }
             if (rk != null)
             {
-                if ((oValue is int) || (oValue is long))
+                try
                 {
-                    rk.SetValue(sValueName, oValue, RegistryValueKind.DWord);  // store int64 or uint32 as dwords
+                    if ((oValue is int) || ((oValue is long) && ((long)oValue >= Int32.MinValue) && ((long)oValue <= Int32.MaxValue)))
+                    {
+                        rk.SetValue(sValueName, oValue, RegistryValueKind.DWord);  // store int64 that fits as dwords
+                    }
+                    else if (oValue is long)
+                    {
+                        rk.SetValue(sValueName, oValue, RegistryValueKind.QWord);
+                    }
+                    else
+                    {
+                        rk.SetValue(sValueName, oValue);
+                    }
                 }
-                else
+                finally
                 {
-                    rk.SetValue(sValueName, oValue);
+                    rk.Close();
+                    rk.Dispose();
                 }
-                rk.Close();
-                rk.Dispose();
             }
         }
 
@@ -194,7 +209,10 @@ namespace FirebaseMessagingHelper
                 }
                 else
                 {
-                    long.TryParse(oValue.ToString(), out lResult);
+                    if (!long.TryParse(oValue.ToString(), out lResult))
+                    {
+                        lResult = lDefault;
+                    }
                 }
             }
 
@@ -219,7 +237,10 @@ namespace FirebaseMessagingHelper
                 }
                 else
                 {
-                    int.TryParse(oValue.ToString(), out iResult);
+                    if (!int.TryParse(oValue.ToString(), out iResult))
+                    {
+                        iResult = iDefault;
+                    }
                 }
             }
 
@@ -315,6 +336,10 @@ namespace FirebaseMessagingHelper
                         rk.DeleteSubKey(sSubKey);
                     }
                 }
+                else
+                {
+                    root.DeleteSubKey(sKeyName);
+                }
             }
             catch (Exception ex)
             {
@@ -373,7 +398,7 @@ namespace FirebaseMessagingHelper
                 using (RegistryKey rk = root.OpenSubKey(sKeyName, false))
                 {
 
-                    string[] sSubKeyNames = rk.GetSubKeyNames();
+                    string[] sSubKeyNames = rk?.GetSubKeyNames();
                     if ((sSubKeyNames != null) && (sSubKeyNames.Length > 0))
                     {
                         result.AddRange(sSubKeyNames);

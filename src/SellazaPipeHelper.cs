@@ -38,6 +38,8 @@ namespace FirebaseMessagingHelper
                 Canceling = false;
                 PipeNameInput = sPipeNameInput;
                 PipeNameOutput = sPipeNameOutput;
+                InputCancellationToken = new System.Threading.CancellationTokenSource();
+                OutputCancellationToken = new System.Threading.CancellationTokenSource();
 
                 // need to set pipe access rules so that users can share pipes with admins across processes
                 PipeSecurity security = new PipeSecurity();
@@ -149,15 +151,13 @@ namespace FirebaseMessagingHelper
                 {
                     if (Input == Output)
                     {
-                        ((NamedPipeServerStream)Input).WaitForConnectionAsync(InputCancellationToken.Token).Wait();
+                        bResult = ((NamedPipeServerStream)Input).WaitForConnectionAsync(InputCancellationToken.Token).Wait(iTimeoutMS);
                     }
                     else
                     {
-                        ((NamedPipeServerStream)Input).WaitForConnectionAsync(InputCancellationToken.Token).Wait();
-                        ((NamedPipeServerStream)Output).WaitForConnectionAsync(OutputCancellationToken.Token).Wait();
+                        bResult = ((NamedPipeServerStream)Input).WaitForConnectionAsync(InputCancellationToken.Token).Wait(iTimeoutMS) &&
+                            ((NamedPipeServerStream)Output).WaitForConnectionAsync(OutputCancellationToken.Token).Wait(iTimeoutMS);
                     }
-
-                    bResult = true;
                 }
                 else
                 {
@@ -223,7 +223,7 @@ namespace FirebaseMessagingHelper
 
                 if (CreatePipes(pipe_name_input, pipe_name_output))
                 {
-                    bResult = ConnectPipes();
+                    bResult = ConnectPipes(iTimeoutMS);
                 }
             }
 
@@ -381,11 +381,11 @@ namespace FirebaseMessagingHelper
 
             if (Input != null)
             {
-                if (!((NamedPipeServerStream)Input).IsConnected)
+                if (!Input.IsConnected)
                 {
                     InputCancellationToken.Cancel();
                 }
-                else
+                else if (IsServer)
                 {
                     ((NamedPipeServerStream)Input).Disconnect();
                 }
@@ -395,11 +395,11 @@ namespace FirebaseMessagingHelper
 
             if (Output != null)
             {
-                if (!((NamedPipeServerStream)Output).IsConnected)
+                if (!Output.IsConnected)
                 {
                     OutputCancellationToken.Cancel();
                 }
-                else
+                else if (IsServer)
                 {
                     ((NamedPipeServerStream)Output).Disconnect();
                 }

@@ -7,6 +7,17 @@ namespace FirebaseMessagingHelper.Tests
 {
     public class PipeTests
     {
+        // the helper connects as the client of the pipe that the parent program serves
+        private static async Task<SellazaPipeHelper> ConnectHelperAsync(NamedPipeServerStream server, string sPipeName)
+        {
+            var helper = new SellazaPipeHelper();
+            Assert.True(helper.OpenPipes(sPipeName, sPipeName));
+            Task<bool> connect = Task.Run(() => helper.ConnectPipes(10000));
+            server.WaitForConnection();
+            Assert.True(await connect);
+            return helper;
+        }
+
         [Fact]
         public async Task SendMessageAndExitRequestCrossesThePipe()
         {
@@ -15,11 +26,7 @@ namespace FirebaseMessagingHelper.Tests
             // the parent program serves the pipe
             using (var server = new NamedPipeServerStream(sPipeName, PipeDirection.InOut))
             {
-                var helper = new SellazaPipeHelper();
-                Assert.True(helper.OpenPipes(sPipeName, sPipeName));
-                Task<bool> connect = Task.Run(() => helper.ConnectPipes(10000));
-                server.WaitForConnection();
-                Assert.True(await connect);
+                SellazaPipeHelper helper = await ConnectHelperAsync(server, sPipeName);
 
                 var request = new SellazaPipeHelper.SellazaPipeParameters();
                 request.WriteParameterInt(0);
@@ -40,6 +47,19 @@ namespace FirebaseMessagingHelper.Tests
                 Assert.Equal("127.0.0.1", sIPAddress);
                 Assert.Equal("Start Wi-Fi Sync", sNotificationText);
                 Assert.True(helper.ClosePipes());
+            }
+        }
+
+        [Fact]
+        public async Task CancelClosesConnectedClientPipes()
+        {
+            string sPipeName = "FirebaseMessagingHelperTest" + Guid.NewGuid().ToString("N");
+            using (var server = new NamedPipeServerStream(sPipeName, PipeDirection.InOut))
+            {
+                SellazaPipeHelper helper = await ConnectHelperAsync(server, sPipeName);
+
+                helper.Cancel();
+                Assert.False(helper.IsConnected);
             }
         }
 

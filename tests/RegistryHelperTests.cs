@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Microsoft.Win32;
 using Xunit;
 
@@ -28,6 +29,23 @@ namespace FirebaseMessagingHelper.Tests
         {
             RegistryHelper.SetString(Registry.CurrentUser, KeyName, "Release", "528040");
             Assert.Equal(528040L, RegistryHelper.GetLong(Registry.CurrentUser, KeyName, "Release", 0));
+        }
+
+        [Fact]
+        public void SetLongKeepsAValueBeyondTheInt32Range()
+        {
+            RegistryHelper.SetLong(Registry.CurrentUser, KeyName, "Size", 5000000000L);
+            Assert.Equal(5000000000L, RegistryHelper.GetLong(Registry.CurrentUser, KeyName, "Size", 0));
+        }
+
+        [Fact]
+        public void SetStringsWithAnEmptyListClearsTheValue()
+        {
+            RegistryHelper.SetStrings(Registry.CurrentUser, KeyName, "Names", new List<string> { "a", "b" });
+            Assert.Equal(new List<string> { "a", "b" }, RegistryHelper.GetStrings(Registry.CurrentUser, KeyName, "Names"));
+
+            RegistryHelper.SetStrings(Registry.CurrentUser, KeyName, "Names", new List<string>());
+            Assert.Null(RegistryHelper.GetStrings(Registry.CurrentUser, KeyName, "Names"));
         }
     }
 }
