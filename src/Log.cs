@@ -485,14 +485,15 @@ namespace FirebaseMessagingHelper
 		}
 
 		/// <summary>
-		/// "Log.txt" becomes "Log-1.txt"; any earlier backup is deleted first because File.Move
-		/// fails if the target exists, so only one backup is ever kept.
+		/// "FirebaseMessagingHelper.log" becomes "FirebaseMessagingHelper-1.log"; any earlier backup
+		/// is deleted first because File.Move fails if the target exists, so only one backup is ever
+		/// kept.
 		/// </summary>
 		private static void RenameLog()
 		{
 			if (File.Exists(LogPath))
 			{
-				var newLogPath = LogPath.Replace(".txt", "-1.txt");
+				var newLogPath = Path.ChangeExtension(LogPath, null) + "-1" + Path.GetExtension(LogPath);
 				if (File.Exists(newLogPath))
 					File.Delete(newLogPath);
 				File.Move(LogPath, newLogPath);
