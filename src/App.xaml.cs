@@ -156,7 +156,7 @@ namespace FirebaseMessagingHelper {
 					}
 
 					if ((!PipeListenerCancel) && (PipeListener.IsConnected)) {
-						ilParams = PipeListener.ReadFromPipe2();
+						ilParams = PipeListener.ReadParametersFromPipe();
 						if (ilParams != null) {
 							ilParams.ReadParameterInt(out iMessage);
 							returnParams.Add((PipeMessage)iMessage);

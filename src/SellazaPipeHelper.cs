@@ -340,7 +340,7 @@ namespace FirebaseMessagingHelper
         }
 
         // read SellazaPipeParameters from a pipe
-        public SellazaPipeHelper.SellazaPipeParameters ReadFromPipe2()
+        public SellazaPipeHelper.SellazaPipeParameters ReadParametersFromPipe()
         {
             byte[] cbInputOutput = null;
 

@@ -37,7 +37,7 @@ namespace FirebaseMessagingHelper.Tests
                 server.Write(BitConverter.GetBytes(cbData.Length), 0, 4);
                 server.Write(cbData, 0, cbData.Length);
 
-                SellazaPipeHelper.SellazaPipeParameters ilParams = helper.ReadFromPipe2();
+                SellazaPipeHelper.SellazaPipeParameters ilParams = helper.ReadParametersFromPipe();
                 Assert.True(ilParams.ReadParameterInt(out int iMessage));
                 Assert.True(ilParams.ReadParameterString(out string sToken));
                 Assert.True(ilParams.ReadParameterString(out string sIPAddress));
