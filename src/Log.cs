@@ -120,7 +120,7 @@ namespace FirebaseMessagingHelper
                 // timeouts every later call returns here for the rest of the process.
                 return;
             }
-            var sLogEntry = (string)(null);
+            string sLogEntry = null;
             var dt = DateTime.Now;
             var threadInfo = "";
             // Monitor is reentrant, so this also succeeds when the calling thread already holds
@@ -139,9 +139,9 @@ namespace FirebaseMessagingHelper
                     // Line is read and incremented inside the lock, so entry numbers are unique
                     // and ascending within a process.
                     if (Log.ShowMilliseconds)
-                        sLogEntry = "<" + Log.Line++ + "> (" + dt.ToString("yyyy-MM-dd HH:mm:ss.fff") + ") [" + sTag + "] " + threadInfo + sLine + "\r\n";
+                        sLogEntry = "<" + Log.Line++ + "> (" + dt.ToString(App.DATETIME_FORMAT_CL_MILLISECONDS) + ") [" + sTag + "] " + threadInfo + sLine + "\r\n";
                     else
-                        sLogEntry = "<" + Log.Line++ + "> (" + dt.ToString("yyyy-MM-dd HH:mm:ss") + ") [" + sTag + "] " + threadInfo + sLine + "\r\n";
+                        sLogEntry = "<" + Log.Line++ + "> (" + dt.ToString(App.DATETIME_FORMAT_CL) + ") [" + sTag + "] " + threadInfo + sLine + "\r\n";
                     if (Enabled)
                     {
                         // The header is written only when the file does not exist yet, so it
@@ -184,7 +184,7 @@ namespace FirebaseMessagingHelper
 				return;
 
 			DateTime dt = DateTime.Now;
-			sLine = "(" + dt.ToString("yyyy-MM-dd HH:mm:ss") + ") " + sLine.Trim() + "\r\n";
+			sLine = "(" + dt.ToString(App.DATETIME_FORMAT_CL) + ") " + sLine.Trim() + "\r\n";
 			File.AppendAllText(sFile, sLine);
 		}
 
@@ -233,9 +233,9 @@ namespace FirebaseMessagingHelper
                 StringBuilder sb = new StringBuilder();
                 // The first and last dashed lines bound the header; Initialize relies on both to
                 // find where the header ends.
-                sb.Append("---------------- LOG START " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ----------------\r\n");
+                sb.Append("---------------- LOG START " + DateTime.Now.ToString(App.DATETIME_FORMAT_CL) + " ----------------\r\n");
                 sb.Append("Version:                  " + Assembly.GetExecutingAssembly().GetName().Version.ToString() + "\r\n");
-                sb.Append("Modified time:            " + new FileInfo(Assembly.GetExecutingAssembly().Location).LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n");
+                sb.Append("Modified time:            " + new FileInfo(Assembly.GetExecutingAssembly().Location).LastWriteTime.ToString(App.DATETIME_FORMAT_CL) + "\r\n");
                 sb.Append("Country:                  " + RegionInfo.CurrentRegion.DisplayName + " (" + RegionInfo.CurrentRegion.TwoLetterISORegionName + ")\r\n");
                 sb.Append("Time Zone:                " + TimeZone.CurrentTimeZone.StandardName + "\r\n");
                 sb.Append("System Language:          " + CultureInfo.CurrentCulture.DisplayName + " (" + CultureInfo.CurrentCulture.Name + ")\r\n");
