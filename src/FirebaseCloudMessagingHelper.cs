@@ -95,7 +95,7 @@ namespace FirebaseMessagingHelper {
 			} catch (Exception ex) {
 				bool bHandled = false;
 				if (ex is AggregateException) {
-					FirebaseAdmin.Messaging.FirebaseMessagingException fmEx = (((ex as AggregateException).InnerException as FirebaseAdmin.Messaging.FirebaseMessagingException));
+					FirebaseAdmin.Messaging.FirebaseMessagingException fmEx = (ex as AggregateException).InnerException as FirebaseAdmin.Messaging.FirebaseMessagingException;
 					if (fmEx != null) {
 						if (fmEx.ErrorCode == FirebaseAdmin.ErrorCode.NotFound) {
 							sError = App.GetString("InvalidFCMID");

@@ -362,12 +362,7 @@ namespace FirebaseMessagingHelper
         {
             get
             {
-                bool bResult = ((Input != null) && (Input.IsConnected) && (Output != null) && (Output.IsConnected));
-                if (bResult == true)
-                {
-                    bResult = ((Input != null) && (Input.IsConnected) && (Output != null) && (Output.IsConnected));
-                }
-                return bResult;
+                return ((Input != null) && (Input.IsConnected) && (Output != null) && (Output.IsConnected));
             }
         }
 
