@@ -100,14 +100,14 @@ namespace FirebaseMessagingHelper
         {
 
             // AES needs 128-bit blocks, so we need our string to be fixed sized based on multiples of 16 bytes
-            byte[] sValue = Encoding.UTF8.GetBytes(sString);
-            if (sValue.Length % 16 != 0)
+            byte[] cbValue = Encoding.UTF8.GetBytes(sString);
+            if (cbValue.Length % 16 != 0)
             {
-                Array.Resize(ref sValue, sValue.Length + (16 - sValue.Length % 16) - 1);
+                Array.Resize(ref cbValue, cbValue.Length + (16 - cbValue.Length % 16) - 1);
             }
 
             // encrypt the byte array
-            return Encrypt(sValue, key, IV);
+            return Encrypt(cbValue, key, IV);
 
         }
 

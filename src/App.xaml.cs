@@ -185,7 +185,7 @@ namespace FirebaseMessagingHelper {
 			});
 
 			//after PipeListenerTask
-			PipeListenerTask.ContinueWith((message) => {
+			PipeListenerTask.ContinueWith((task) => {
 
 				//unless cancelled, restart pipes broker
 
@@ -195,7 +195,7 @@ namespace FirebaseMessagingHelper {
 					Log.d(TAG, "WaitForPipeMessage() closing");
 				}
 
-				List<object> list = message.Result;
+				List<object> list = task.Result;
 				int iMessage = ((list != null) && (list.Count > 0)) ? (int)list[0] : -1;
 				if (iMessage != -1) {
 					list.RemoveAt(0);
